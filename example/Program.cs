@@ -1,17 +1,22 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using HarmonyLib;
+using PandoraEnemy.Content.Enemies;
 using UnityEngine;
 
 public static class Program
 {
+    // Arguments: the distance in metres at which Pandora spawns (10 by default).
     public static void Main(string[] args)
     {
         // Main names no game type, so the game assembly is first loaded after the preloader.
         Host.Preload(System.IO.Path.Combine(AppContext.BaseDirectory, "Managed"));
         ShowCompatibility();
+        Host.StartPlugins("PandoraEnemy", "PandoraVoices");
+        PlayRound(args.Length > 0 ? float.Parse(args[0], CultureInfo.InvariantCulture) : 10f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -40,5 +45,39 @@ public static class Program
     private static object CallOlderForm(object target, string name, params object[] args)
     {
         return target.GetType().GetMethods().Single(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(target, args);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void PlayRound(float distance)
+    {
+        (PlayerControllerB local, PlayerControllerB other) = Round.Begin();
+        Console.WriteLine($"Round: Pandora spawns {distance} m from the local player.");
+        PandoraEnemyAI pandora = Round.SpawnPandora(distance);
+        var script = new (float At, string What, Action Act)[]
+        {
+            (6f, "Pandora turns to chase", () => pandora.currentBehaviourStateIndex = 1),
+            (8f, "Pandora sinks the local player", () => { pandora.ChooseNextAttack(); pandora.BeginSinkingClientRPC(local); }),
+            (10f, "the beat-mash starts", () => pandora.PlayerBeatMashMinigameClientRPC(local)),
+            (12f, "Pandora traps the local player", () => pandora.SetTeleportTrappedClientRPC(local, true)),
+            (14f, "Pandora teleports the local player 8 m away", () => pandora.TeleportPlayerClientRPC(local)),
+            (17f, "Pandora sinks the other player", () => { pandora.ChooseNextAttack(); pandora.BeginSinkingClientRPC(other); }),
+            (20f, "Pandora is killed", () => pandora.KillEnemy()),
+        };
+        for (int frame = 1; frame <= 24 / Round.FrameTime; frame++)
+        {
+            Round.Frames(Round.FrameTime);
+            float now = frame * Round.FrameTime;
+            foreach (var step in script.Where(s => Math.Abs(s.At - now) < Round.FrameTime / 2))
+            {
+                Console.WriteLine($"t={now,5:0.0}s  >> {step.What}");
+                step.Act();
+            }
+            if (frame % 20 == 0)
+            {
+                AudioSource voice = Round.VoiceOf(pandora);
+                string speaking = voice != null && voice.isPlaying ? voice.clip.name : "-";
+                Console.WriteLine(FormattableString.Invariant($"t={now,5:0.0}s  state {pandora.currentBehaviourStateIndex} dead {pandora.isEnemyDead,-5} dist {Vector3.Distance(pandora.transform.position, local.transform.position),4:0.0} m | voice {speaking,-6} | theme vol {Round.Theme.volume:0.00} playing {Round.Theme.isPlaying,-5} | overlay enabled {Round.Overlay.enabled,-5} alpha {(Round.Overlay.enabled ? Round.Overlay.color.a : 0f):0.00} order {Round.OverlayCanvas.sortingOrder}"));
+            }
+        }
     }
 }
