@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
@@ -9,14 +10,21 @@ using UnityEngine;
 
 public static class Program
 {
-    // Arguments: the distance in metres at which Pandora spawns (10 by default).
+    // Arguments: the distance in metres at which Pandora spawns (10 by default), and
+    // --fail-addon-start to have the PandoraEnemy add-on fail before it registers its content.
     public static void Main(string[] args)
     {
         // Main names no game type, so the game assembly is first loaded after the preloader.
-        Host.Preload(System.IO.Path.Combine(AppContext.BaseDirectory, "Managed"));
+        Host.Preload(Path.Combine(AppContext.BaseDirectory, "Managed"));
         ShowCompatibility();
-        Host.StartPlugins("PandoraEnemy", "PandoraVoices");
-        PlayRound(args.Length > 0 ? float.Parse(args[0], CultureInfo.InvariantCulture) : 10f);
+        PandoraEnemy.PandoraEnemy.FailStart = args.Contains("--fail-addon-start");
+        Host.StartPlugins("CodeRebirthLib", "PandoraEnemy", "PandoraVoices");
+        Console.WriteLine($"PandoraEnemy has {PandoraEnemy.PandoraEnemy.Mod.AllEnemies().Count()} enemies registered; its Pandora config:");
+        foreach (string line in File.ReadLines(Path.Combine("BepInEx", "config", "com.github.xuuxiaolan.pandoraenemy.cfg")).Where(l => l.Contains(" = ")))
+        {
+            Console.WriteLine("  " + line);
+        }
+        PlayRound(args.Where(a => !a.StartsWith("--")).Select(a => float.Parse(a, CultureInfo.InvariantCulture)).DefaultIfEmpty(10f).First());
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -61,6 +69,7 @@ public static class Program
             (12f, "Pandora traps the local player", () => pandora.SetTeleportTrappedClientRPC(local, true)),
             (14f, "Pandora teleports the local player 8 m away", () => pandora.TeleportPlayerClientRPC(local)),
             (17f, "Pandora sinks the other player", () => { pandora.ChooseNextAttack(); pandora.BeginSinkingClientRPC(other); }),
+            (18f, "is the other player, in an animation with Pandora, targetable?", () => Console.WriteLine($"  PlayerIsTargetable(other player): {pandora.PlayerIsTargetable(other)}")),
             (20f, "Pandora is killed", () => pandora.KillEnemy()),
         };
         for (int frame = 1; frame <= 24 / Round.FrameTime; frame++)

@@ -3,7 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using BepInEx.Configuration;
+using CodeRebirthLib.ContentManagement.Enemies;
+using HarmonyLib;
 using PandoraEnemy.Content.Enemies;
+using PandoraEnemy.Patches;
 using PandoraVoices;
 using UnityEngine;
 using Xunit;
@@ -13,7 +17,8 @@ public class PluginTests
     private static readonly string ConfigDir = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
 
     // The plugin's statics and Harmony patches last for the whole process, so it starts once, as
-    // the chainloader starts it, after its config and an extra voice are in place.
+    // the chainloader starts it, after its config and extra voices are in place, and after the
+    // PandoraEnemy add-on failed to start.
     static PluginTests()
     {
         if (Directory.Exists(ConfigDir)) Directory.Delete(ConfigDir, true);
@@ -22,7 +27,8 @@ public class PluginTests
         Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "voices", "chase"));
         File.WriteAllBytes(Path.Combine(AppContext.BaseDirectory, "voices", "chase", "stereo.wav"), Wav(channels: 2, dataBytes: 64000));
         File.WriteAllBytes(Path.Combine(AppContext.BaseDirectory, "voices", "eight_bit.wav"), Wav(bits: 8));
-        Host.StartPlugins("PandoraEnemy", "PandoraVoices");
+        PandoraEnemy.PandoraEnemy.FailStart = true;
+        Host.StartPlugins("CodeRebirthLib", "PandoraEnemy", "PandoraVoices");
     }
 
     // A WAV at 8000 frames a second; a data chunk of dataBytes, declared as declaredBytes.
@@ -46,19 +52,34 @@ public class PluginTests
         return stream.ToArray();
     }
 
-    private static AudioClip LoadWavFile(byte[] wav)
+    private static T WithFile<T>(byte[] content, Func<string, T> use)
     {
         string path = Path.GetTempFileName();
-        File.WriteAllBytes(path, wav);
+        File.WriteAllBytes(path, content);
         try
         {
-            return (AudioClip)typeof(Plugin).GetMethod("LoadWavFile", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { path });
+            return use(path);
         }
         finally
         {
             File.Delete(path);
         }
     }
+
+    private static object CallPlugin(string method, params object[] args)
+    {
+        return typeof(Plugin).GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
+    }
+
+    private static AudioClip LoadWavFile(byte[] wav) => WithFile(wav, path => (AudioClip)CallPlugin("LoadWavFile", path));
+
+    private static EnemyConfig CreateEnemyConfig(string existing, string enemyName = "Pandora")
+    {
+        var data = new EnemyData { spawnWeights = "Vanilla:15,Experimentation:0", weatherMultipliers = "None:1", powerLevel = 2f, maxSpawnCount = 1 };
+        return WithFile(Encoding.ASCII.GetBytes(existing), path => new CREnemyDefinition(new ConfigFile(path)).CreateEnemyConfig(data, enemyName));
+    }
+
+    private static string Boosted(string name) => (string)typeof(Plugin).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
 
     [Fact]
     public void SettingsComeFromTheConfigFile()
@@ -206,5 +227,59 @@ public class PluginTests
         Round.Frames(1f);
         Assert.False(Round.Overlay.enabled);
         pandora.KillEnemy();
+    }
+
+    [Fact]
+    public void SpawnBoostWritesANewPandoraConfig()
+    {
+        // The add-on's registration, run by the recovery at start, met no config file.
+        string config = File.ReadAllText(Path.Combine(ConfigDir, "com.github.xuuxiaolan.pandoraenemy.cfg"));
+        Assert.Contains("SpawnWeights = " + Boosted("DefaultBoostedSpawnWeights") + Environment.NewLine, config);
+        Assert.Contains("WeatherMultipliers = " + Boosted("DefaultBoostedWeatherMultipliers") + Environment.NewLine, config);
+        Assert.Contains("PowerLevel = 1.5" + Environment.NewLine, config);
+        Assert.Contains("MaxSpawnCount = 2" + Environment.NewLine, config);
+    }
+
+    [Fact]
+    public void SpawnBoostUpgradesOnlyAnUntouchedOldConfig()
+    {
+        const string old = "[Pandora]\nSpawnWeights = Vanilla:15,Experimentation:0\nWeatherMultipliers = None:1\nMaxSpawnCount = 1\nPowerLevel = ";
+        EnemyConfig upgraded = CreateEnemyConfig(old + "2");
+        Assert.Equal((Boosted("DefaultBoostedSpawnWeights"), Boosted("DefaultBoostedWeatherMultipliers"), 1.5f, 2), (upgraded.SpawnWeights.Value, upgraded.WeatherMultipliers.Value, upgraded.PowerLevel.Value, upgraded.MaxSpawnCount.Value));
+        EnemyConfig stronger = CreateEnemyConfig(old + "3");
+        Assert.Equal((Boosted("DefaultBoostedSpawnWeights"), 3f, 2), (stronger.SpawnWeights.Value, stronger.PowerLevel.Value, stronger.MaxSpawnCount.Value));
+        foreach (string changedByHand in new[] { old.Replace("MaxSpawnCount = 1", "MaxSpawnCount = 3"), old.Replace("Experimentation:0", "Experimentation:10") })
+        {
+            EnemyConfig kept = CreateEnemyConfig(changedByHand + "2");
+            Assert.Equal(("None:1", 2f), (kept.WeatherMultipliers.Value, kept.PowerLevel.Value));
+        }
+    }
+
+    [Fact]
+    public void SpawnBoostLeavesOtherEnemiesAndAnOffSettingAlone()
+    {
+        EnemyConfig other = CreateEnemyConfig("", "Other");
+        Assert.Equal(("Vanilla:15,Experimentation:0", 2f, 1), (other.SpawnWeights.Value, other.PowerLevel.Value, other.MaxSpawnCount.Value));
+        Plugin.BoostPandoraSpawns.Value = false;
+        EnemyConfig unboosted = CreateEnemyConfig("[Pandora]\nSpawnWeights = Experimentation:0\nMaxSpawnCount = 1\n");
+        Plugin.BoostPandoraSpawns.Value = true;
+        Assert.Equal(("Experimentation:0", 2f, 1), (unboosted.SpawnWeights.Value, unboosted.PowerLevel.Value, unboosted.MaxSpawnCount.Value));
+    }
+
+    [Fact]
+    public void FailedAddOnStartIsRecoveredAndANormalOneLeftAlone()
+    {
+        Assert.Single(PandoraEnemy.PandoraEnemy.Mod.AllEnemies());
+        Assert.True(SpacebarMinigamePatches.Initialized);
+        (var local, var other) = Round.Begin();
+        PandoraEnemyAI pandora = Round.SpawnPandora(10f);
+        pandora.BeginSinkingClientRPC(other);
+        Assert.False(pandora.PlayerIsTargetable(other));
+        Assert.False(new GameObject("Enemy").AddComponent<EnemyAI>().PlayerIsTargetable(other));
+        Assert.True(pandora.PlayerIsTargetable(local));
+        pandora.KillEnemy();
+
+        CallPlugin("TryRecoverPandoraStartup", new Harmony("tests.recovery"));
+        Assert.Single(PandoraEnemy.PandoraEnemy.Mod.AllEnemies());
     }
 }

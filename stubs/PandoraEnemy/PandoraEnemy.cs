@@ -1,12 +1,60 @@
-// Plain stand-in for the PandoraEnemy add-on: the enemy, its per-player data and the player
-// reference its RPCs carry, with only the members this project reaches.
+// Plain stand-in for the PandoraEnemy add-on: its plugin and content, the enemy, its per-player
+// data and the player reference its RPCs carry, with only the members this project reaches.
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using BepInEx;
+using BepInEx.Configuration;
+using CodeRebirthLib.ContentManagement.Enemies;
 using GameNetcodeStuff;
+using PandoraEnemy.Patches;
 using UnityEngine;
 
 namespace PandoraEnemy
 {
+    [BepInPlugin("com.github.xuuxiaolan.pandoraenemy", "PandoraEnemy", "1.0.0")]
+    public class PandoraEnemy : BaseUnityPlugin
+    {
+        // Set by the host to stand in for a start that throws before the content is registered.
+        public static bool FailStart;
+
+        public static PandoraContent Mod { get; private set; }
+
+        private void Awake()
+        {
+            Mod = new PandoraContent(Config);
+            if (FailStart) throw new InvalidOperationException("PandoraEnemy failed to start before registering its content.");
+            Mod.RegisterContentHandlers();
+            SpacebarMinigamePatches.Init();
+        }
+    }
+
+    public class PandoraContent
+    {
+        private readonly ConfigFile _config;
+        private readonly List<CREnemyDefinition> _enemies = new List<CREnemyDefinition>();
+
+        public PandoraContent(ConfigFile config)
+        {
+            _config = config;
+        }
+
+        public IEnumerable<CREnemyDefinition> AllEnemies() => _enemies;
+
+        public void RegisterContentHandlers()
+        {
+            var pandora = new CREnemyDefinition(_config);
+            pandora.CreateEnemyConfig(new EnemyData
+            {
+                spawnWeights = "Vanilla:15,Custom:15,Experimentation:0,Assurance:10,Vow:15,Rend:25,Dine:25,Titan:20,Artifice:25",
+                weatherMultipliers = "None:1,Rainy:1.1,Stormy:1.2,Foggy:1.2,Eclipsed:1.3",
+                powerLevel = 2f,
+                maxSpawnCount = 1,
+            }, "Pandora");
+            _enemies.Add(pandora);
+        }
+    }
+
     public class PandoraAdditionalPlayerData
     {
         private static readonly ConditionalWeakTable<PlayerControllerB, PandoraAdditionalPlayerData> _playerData = new ConditionalWeakTable<PlayerControllerB, PandoraAdditionalPlayerData>();
@@ -35,6 +83,19 @@ namespace PandoraEnemy
         public static implicit operator PlayerControllerB(PlayerControllerReference reference)
         {
             return StartOfRound.Instance.allPlayerScripts[reference._playerID];
+        }
+    }
+}
+
+namespace PandoraEnemy.Patches
+{
+    public static class SpacebarMinigamePatches
+    {
+        public static bool Initialized { get; private set; }
+
+        public static void Init()
+        {
+            Initialized = true;
         }
     }
 }
