@@ -141,19 +141,19 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         private float[] _data;
+        private int _channels;
         private int _frequency;
 
-        public float length => (float)_data.Length / Math.Max(1, channels) / _frequency;
-        public int channels { get; private set; }
+        public float length => (float)_data.Length / _channels / _frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            return new AudioClip { name = name, channels = channels, _frequency = frequency, _data = new float[lengthSamples * channels] };
+            return new AudioClip { name = name, _channels = channels, _frequency = frequency, _data = new float[lengthSamples * channels] };
         }
 
         public bool SetData(float[] data, int offsetSamples)
         {
-            Array.Copy(data, 0, _data, offsetSamples * channels, Math.Min(data.Length, _data.Length - offsetSamples * channels));
+            Array.Copy(data, 0, _data, offsetSamples * _channels, Math.Min(data.Length, _data.Length - offsetSamples * _channels));
             return true;
         }
     }
