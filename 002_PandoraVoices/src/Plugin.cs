@@ -248,7 +248,7 @@ namespace PandoraVoices
                     {
                         Vector3 listenerPos = localPlayer.transform.position;
                         float maxIntensity = 0f;
-                        bool anyChasing = false;
+                        bool anyVoicePlaying = false;
 
                         // The loop walks backwards so RemoveAt on destroyed or dead entries does
                         // not skip the next element.
@@ -287,11 +287,10 @@ namespace PandoraVoices
 
                                 if (intensity > maxIntensity) maxIntensity = intensity;
 
-                                // This flag is set when this Pandora's voice source is playing,
-                                // not by its behaviour state. It lowers the music to 70% so it
-                                // doesn't cover the voice line.
+                                // A playing voice line lowers the music to 70% so the music
+                                // doesn't cover it.
                                 if (States.TryGetValue(ai, out VoiceState vs) && vs.Source != null && vs.Source.isPlaying)
-                                    anyChasing = true;
+                                    anyVoicePlaying = true;
                             }
                         }
 
@@ -302,7 +301,7 @@ namespace PandoraVoices
                             // 0.16 while a voice line plays.
                             targetVol = baseVol * maxIntensity;
                             
-                            if (anyChasing)
+                            if (anyVoicePlaying)
                                 targetVol *= 0.70f; // Al lado del grito persecutorio, se apaga para no tapar la voz
                         }
                     }
