@@ -586,8 +586,8 @@ namespace PandoraVoices
             object data = _getOrCreatePlayerDataMethod.Invoke(null, new object[] { playerScript });
             if (data == null) return;
 
-            UnityEngine.Object objField = _inAnimationWithPandoraField.GetValue(data) as UnityEngine.Object;
-            if (objField != null)
+            UnityEngine.Object animationPandora = _inAnimationWithPandoraField.GetValue(data) as UnityEngine.Object;
+            if (animationPandora != null)
             {
                 // This only ever turns true into false: a player already in an animation with
                 // Pandora cannot be targeted by any EnemyAI.
